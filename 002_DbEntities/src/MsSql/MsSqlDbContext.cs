@@ -1,0 +1,44 @@
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.SqlClient;
+using System.Data.Entity.Infrastructure.Interception;
+
+namespace DbEntities.MsSql
+{
+    public class MsSqlDbContext : AbstractDbContext
+    {
+        static MsSqlDbContext()
+        {
+            // A null initializer means EF never creates or checks the database, so the schema
+            // comes only from migrations.
+            Database.SetInitializer<MsSqlDbContext>(null);
+        }
+
+        public MsSqlDbContext(string connectionString, string collation) : base(GetDbConnection(connectionString))
+        {
+            if (!string.IsNullOrWhiteSpace(collation))
+            {
+                // Registration is process-wide and never removed, so each context constructed with
+                // a collation adds another interceptor.
+                DbInterception.Add(new CreateDatabaseCollationInterceptor(collation));
+            }
+        }
+
+        /// <summary>
+        /// Without a connection, EF finds the connection string by its naming convention.
+        /// </summary>
+        public MsSqlDbContext()
+        {
+
+        }
+
+        public static DbConnection GetDbConnection(string connectionString)
+        {
+            // The connection is returned unopened, and the context that receives it takes
+            // ownership.
+            var con = SqlClientFactory.Instance.CreateConnection();
+            con.ConnectionString = connectionString;
+            return con;
+        }
+    }
+}
