@@ -59,6 +59,8 @@ namespace DbEntities
 
         Database IAbstractDbContext.Database => base.Database;
 
+        AbstractDbContext IAbstractDbContext.Context => this;
+
         private string _connectionString;
 
         #endregion
@@ -191,6 +193,17 @@ namespace DbEntities
             // ObjectContext.
             var ctx = ((IObjectContextAdapter) this).ObjectContext;
             ctx.Detach(entity);
+        }
+
+        /// <summary>
+        /// Drops every tracked entity, so later queries read them again from the database.
+        /// </summary>
+        public void Invalidate()
+        {
+            foreach (var entry in ChangeTracker.Entries().ToList())
+            {
+                entry.State = EntityState.Detached;
+            }
         }
 
         public bool IsDetached<T>(T entity) where T : class

@@ -44,6 +44,14 @@ namespace DbEntities
         [Required, StringLength(200)]
         public string Name { get; set; }
 
+        [Required, StringLength(200)]
+        public string ApplicationId { get; set; }
+
+        public long Length { get; set; }
+
+        [StringLength(200)]
+        public string MimeType { get; set; }
+
         /// <summary>
         /// Navigation is internal, so callers outside the assembly link files through FileSetId.
         /// </summary>

@@ -28,6 +28,7 @@ namespace DbEntities {
         DbSet<T> Set<T>() where T : class;
         void Detach(object entity);
         bool IsDetached<T>(T entity) where T : class;
+        AbstractDbContext Context { get; }
 
         // data
         DbSet<DbFile> Files { get; set; }

@@ -10,9 +10,9 @@ namespace quatevio.Common.Xml {
     /// </summary>
     public interface IXmlUtilities {
         XElement CloneNode(XElement root, string xPath, Boolean optional);
-        XElement GetNode(XElement root, string xPath, Boolean optional);
+        XElement GetNode(XElement root, string xPath, Boolean optional = true);
         XElement GetOrCreateNode(XElement root, string name);
-        XAttribute GetAttribute(XElement root, string attributeName, Boolean optional);
+        XAttribute GetAttribute(XElement root, string attributeName, Boolean optional = true);
         XAttribute GetOrCreateAttribute(XElement root, string attributeName);
         IEnumerable<XElement> GetNodes(XElement root, string xPath);
         string InnerXml(XNode node);

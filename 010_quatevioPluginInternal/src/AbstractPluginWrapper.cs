@@ -130,7 +130,7 @@ namespace quatevio.Plugin.Internal
 		/// return type must be exactly Task&lt;TResult&gt;, or the cast fails. A methodName that
 		/// was not cached raises KeyNotFoundException, which the general catch logs as an error.
 		/// </summary>
-		public async Task<TResult> InvokeAsync<TResult>(string methodName, object[] parameters)
+		public async Task<TResult> InvokeAsync<TResult>(string methodName, params object[] parameters)
 		{
 			return await InternalLog.RunWithTelemetry<Task<TResult>>(methodName, async () =>
 			{
@@ -160,7 +160,7 @@ namespace quatevio.Plugin.Internal
 			}).ConfigureAwait(false);
 		}
 
-		public TResult Invoke<TResult>(string methodName, object[] parameters)
+		public TResult Invoke<TResult>(string methodName, params object[] parameters)
 		{
 			// The telemetry name here is the bare method name. The void overload below prefixes it
 			// with the wrapper name.
@@ -189,7 +189,7 @@ namespace quatevio.Plugin.Internal
 			});
 		}
 
-		public void Invoke(string methodName, object[] parameters)
+		public void Invoke(string methodName, params object[] parameters)
 		{
 			InternalLog.RunWithTelemetry(PluginWrapperName + "." + methodName, () =>
 			{

@@ -143,7 +143,9 @@ namespace FileHoster.Services
                     // exception is rethrown.
                     try
                     {
-                        application.StoreFileContent(fileSetEntry.Path, content);
+                        var storedFile = application.StoreFile(fileSetId, content);
+                        fileSetEntry.Path = storedFile.Location;
+                        fileSetEntry.EncryptionIdentifier = storedFile.EncryptionIdentifier;
 
                         dbContext.Files.Add(fileSetEntry);
                         dbContext.SaveChanges();

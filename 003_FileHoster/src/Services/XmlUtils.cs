@@ -12,7 +12,7 @@ namespace FileHoster.Services
         /// The XPath is evaluated relative to root by prefixing "./"; when optional is false, a
         /// missing node throws with the whole XML in the message.
         /// </summary>
-        public static XElement GetNode(this XElement root, string xPath, bool optional)
+        public static XElement GetNode(this XElement root, string xPath, bool optional = false)
         {
             if (root == null) throw new ArgumentNullException(nameof(root));
             if (xPath == null) throw new ArgumentNullException(nameof(xPath));
@@ -45,7 +45,7 @@ namespace FileHoster.Services
             return element;
         }
 
-        public static XAttribute GetAttribute(this XElement root, string attributeName, bool optional)
+        public static XAttribute GetAttribute(this XElement root, string attributeName, bool optional = false)
         {
             if (root == null) throw new ArgumentNullException(nameof(root));
             if (attributeName == null) throw new ArgumentNullException(nameof(attributeName));

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using quatevio.Common.Types;
 
 namespace quatevio.Common.Utils
 {

@@ -35,6 +35,10 @@ namespace quatevio.Sdk.Log4Net
         /// </summary>
         void Trace(object message);
         void Trace(object message, Exception exception);
+
+        void LogTelemetry(string identifier, TelemetryType type, string value, bool isError = false);
+        void RunWithTelemetry(string identifier, Action performer);
+        TV RunWithTelemetry<TV>(string identifier, Func<TV> performer);
     }
 
     public class LogCollector : ILogExtended

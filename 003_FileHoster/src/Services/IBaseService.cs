@@ -1,0 +1,9 @@
+namespace FileHoster.Services
+{
+    /// <summary>
+    /// Common type of every service held by ServiceRegistry.
+    /// </summary>
+    public interface IBaseService
+    {
+    }
+}
