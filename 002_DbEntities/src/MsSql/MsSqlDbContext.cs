@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Data.Entity;
 using System.Data.SqlClient;
+using System.Data.Entity.Infrastructure.DependencyResolution;
 using System.Data.Entity.Infrastructure.Interception;
 
 namespace DbEntities.MsSql
@@ -35,8 +36,9 @@ namespace DbEntities.MsSql
         public static DbConnection GetDbConnection(string connectionString)
         {
             // The connection is returned unopened, and the context that receives it takes
-            // ownership.
-            var con = SqlClientFactory.Instance.CreateConnection();
+            // ownership. The provider is the one registered as System.Data.SqlClient, which is
+            // SqlClient unless EF's configuration names another.
+            var con = DbConfiguration.DependencyResolver.GetService<DbProviderFactory>("System.Data.SqlClient").CreateConnection();
             con.ConnectionString = connectionString;
             return con;
         }
