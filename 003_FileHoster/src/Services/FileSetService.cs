@@ -100,8 +100,8 @@ namespace FileHoster.Services
 
                     DbFile fileSetEntry;
                     // Repeats until one pass leaves the name unchanged. Each pass records the name
-                    // from its start, then strips invalid characters, appends "_dupe" if that path
-                    // is already used, and cuts the name to 255 characters. "report.pdf", when
+                    // from its start, then strips invalid characters, appends "_dupe" if that name
+                    // is already used in the set, and cuts the name to 255 characters. "report.pdf", when
                     // taken, becomes "report.pdf_dupe" on one pass, and the next pass checks that
                     // name in turn.
                     do
@@ -120,10 +120,8 @@ namespace FileHoster.Services
                         var invalidChars = new string(s_InvalidFileNameCharacters) + Path.DirectorySeparatorChar + Path.AltDirectorySeparatorChar + ":";
                         fileName = string.Join("", fileName.Split(invalidChars.ToCharArray()));
 
-                        var path = Path.Combine(fileSetId.ToString(), fileName);
-                        // Only paths inside this file set's folder can collide, because the set id
-                        // is the first path segment.
-                        var existingFiles = dbContext.Files.Where(f => f.Path == path || f.Path.ToLower() == path).Where(f => f.Id != fileSetEntry.Id).Any();
+                        // Only names inside this file set can collide.
+                        var existingFiles = dbContext.Files.Where(f => f.FileSetId == fileSetId && (f.Name == fileName || f.Name.ToLower() == fileName)).Where(f => f.Id != fileSetEntry.Id).Any();
                         if (existingFiles)
                             fileName += "_dupe";
 
@@ -134,12 +132,8 @@ namespace FileHoster.Services
 
                     } while (fileSetEntry.Name != fileName);
 
-                    // Built from the name settled by the loop, so the path and the stored Name
-                    // always agree.
-                    fileSetEntry.Path = Path.Combine(fileSetId.ToString(), fileSetEntry.Name);
-
                     // Content is written before the database row is saved, so a saved row always
-                    // has content behind it. On any failure both are rolled back and the original
+                    // has content behind it, under the location and key that the storage returned. On any failure both are rolled back and the original
                     // exception is rethrown.
                     try
                     {
