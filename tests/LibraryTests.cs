@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Mail;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using log4net;
@@ -152,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DisabledOrUnloadablePluginsGiveNothing()
+        public void DisabledUnloadableOrMisconfiguredPluginsGiveNothing()
         {
             var loader = new PluginLoader<ICallbackSenderPlugin>(Libraries.NoDecryptor);
             var disabled = Libraries.Plugin("ExamplePlugins.HeaderCallbackSender");
@@ -161,6 +162,43 @@ namespace Tests
             Assert.Null(loader.Load<CallbackSenderPluginWrapper>(disabled));
             Assert.Null(loader.Load<CallbackSenderPluginWrapper>(Libraries.Plugin("ExamplePlugins.NoSuchType")));
             Assert.Null(loader.Load<CallbackSenderPluginWrapper>(new PluginSettings { Assembly = "missing.dll", Type = "T", Enabled = true }));
+
+            PluginSettings Configured(string setting) =>
+                new PluginSettings { Assembly = typeof(UnconfigurablePlugin).Assembly.Location, Type = typeof(UnconfigurablePlugin).FullName, Enabled = true, Settings = new XElement("Settings", new XElement(setting)) };
+            var memory = new log4net.Appender.MemoryAppender();
+            BasicConfigurator.Configure(memory);
+            try
+            {
+                Assert.Null(loader.Load<CallbackSenderPluginWrapper>(Configured("Broken")));
+                loader.Load<CallbackSenderPluginWrapper>(Configured("Unsupported")).SendCallbackAsync("http://h/kept", CancellationToken.None).Wait();
+            }
+            finally
+            {
+                LogManager.ResetConfiguration();
+            }
+            Assert.Equal("http://h/kept", UnconfigurablePlugin.LastUri);
+            Assert.Contains(memory.GetEvents(), e => e.RenderedMessage == "ICallbackSenderPlugin does not have implemented OverrideConfig");
+        }
+    }
+
+    /// <summary>
+    /// A callback plug-in that takes no settings: OverrideConfig throws NotImplementedException, or
+    /// InvalidOperationException for a "Broken" setting.
+    /// </summary>
+    public class UnconfigurablePlugin
+    {
+        public static string LastUri;
+
+        public Task SendCallbackAsync(string uri, CancellationToken token)
+        {
+            LastUri = uri;
+            return Task.CompletedTask;
+        }
+
+        public void OverrideConfig(XElement settings)
+        {
+            if (settings.Element("Broken") != null) throw new InvalidOperationException();
+            throw new NotImplementedException();
         }
     }
 

@@ -91,7 +91,8 @@ namespace quatevio.Plugin.Internal
 				{
 					plugin.OverrideConfig(pluginSettings.Settings);
 				}
-				catch (NotImplementedException)
+				// The wrapper calls the plugin through reflection, so its exception arrives wrapped.
+				catch (TargetInvocationException e) when (e.InnerException is NotImplementedException)
 				{
 					_log.Warn(_pluginType.Name + " does not have implemented OverrideConfig");
 				}
