@@ -55,8 +55,8 @@ namespace Tests
         public static string CreateAccess(string token, Guid fileSetId, DateTime expiration) =>
             (string) Post("FileSet/CreateAccess", token, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Iso(expiration) }).Body["Result"]?["AccessToken"];
 
-        public static JObject Download(string token, string accessToken) =>
-            Send(HttpMethod.Get, "FileSet/DownloadAsSingleFile/" + accessToken, token).Body;
+        public static (int Status, JObject Body) Download(string token, string accessToken) =>
+            Send(HttpMethod.Get, "FileSet/DownloadAsSingleFile/" + accessToken, token);
 
         public static void Expire(Guid fileSetId) =>
             Database.Scalar(ServiceDatabase, "UPDATE dbo.\"FileSet\" SET \"ExpirationDateTimeUtc\" = now() - interval '1 day' WHERE \"Id\" = @id", ("id", fileSetId));

@@ -15,8 +15,10 @@ namespace Tests
     {
         private static readonly byte[] Text = Encoding.UTF8.GetBytes("signed contract");
 
-        private static void AssertError(JObject body, string errorId)
+        private static void AssertError((int Status, JObject Body) reply, int status, string errorId)
         {
+            var body = reply.Body;
+            Assert.Equal(status, reply.Status);
             Assert.Equal(errorId, (string) body["ErrorId"]);
             Assert.False((bool) body["WasSuccessful"]);
             Assert.NotEmpty((string) body["SupportId"]);
@@ -40,8 +42,8 @@ namespace Tests
             Assert.Equal(201, created.Status);
             Assert.Equal(1L, Database.Scalar(Api.ServiceDatabase, "SELECT count(*) FROM dbo.\"FileSet\" WHERE \"Id\" = @id AND \"Name\" = 'Offer' AND \"ApplicationId\" = 'app-one'", ("id", (Guid) created.Body["Result"]["FileSetId"])));
 
-            AssertError(Api.Post("FileSet/Create", Api.AppOne, new { Name = " ", ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(2)) }).Body, "MissingParameter");
-            AssertError(Api.Post("FileSet/Create", Api.AppOne, new { Name = "Offer", ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddMinutes(50)) }).Body, "InvalidDateValue");
+            AssertError(Api.Post("FileSet/Create", Api.AppOne, new { Name = " ", ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(2)) }), 400, "MissingParameter");
+            AssertError(Api.Post("FileSet/Create", Api.AppOne, new { Name = "Offer", ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddMinutes(50)) }), 400, "InvalidDateValue");
         }
 
         [Fact]
@@ -55,23 +57,24 @@ namespace Tests
             var stored = File.ReadAllBytes(Path.Combine(Api.AppOneStorage, path.Split('|')[0]));
             Assert.NotEqual(Text, stored);
 
-            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne).Body, "Unknown");
-            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne, new StringContent("{}", Encoding.UTF8, "application/json")).Body, "Unknown");
-            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne, Api.Files(("a.txt", Text), ("b.txt", Text))).Body, "Unknown");
+            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne), 415, "Unknown");
+            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne, new StringContent("{}", Encoding.UTF8, "application/json")), 415, "Unknown");
+            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + fileSetId, Api.AppOne, Api.Files(("a.txt", Text), ("b.txt", Text))), 400, "Unknown");
+            AssertError(Api.Send(HttpMethod.Post, "FileSet/AddFile/" + Guid.NewGuid(), Api.AppOne, Api.Files(("a.txt", Text))), 404, "FileSetDoesNotExist");
         }
 
         [Fact]
         public void CreateAccessNeedsAnOwnUnexpiredSetWithFiles()
         {
             var fileSetId = Api.CreateFileSet(Api.AppOne, "Access");
-            AssertError(Api.Post("FileSet/CreateAccess", Api.AppOne, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }).Body, "FileSetDoesNotHaveFiles");
+            AssertError(Api.Post("FileSet/CreateAccess", Api.AppOne, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }), 409, "FileSetDoesNotHaveFiles");
 
             Api.AddFile(Api.AppOne, fileSetId, "contract.txt", Text);
             Assert.Equal(15, Api.CreateAccess(Api.AppOne, fileSetId, DateTime.UtcNow.AddHours(1)).Length);
-            AssertError(Api.Post("FileSet/CreateAccess", Api.AppTwo, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }).Body, "ApplicationDoesNotMatch");
+            AssertError(Api.Post("FileSet/CreateAccess", Api.AppTwo, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }), 409, "ApplicationDoesNotMatch");
 
             Api.Expire(fileSetId);
-            AssertError(Api.Post("FileSet/CreateAccess", Api.AppOne, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }).Body, "FileSetExpired");
+            AssertError(Api.Post("FileSet/CreateAccess", Api.AppOne, new { FileSetId = fileSetId, ExpirationDateTimeUtc = Api.Iso(DateTime.UtcNow.AddHours(1)) }), 409, "FileSetExpired");
         }
 
         [Fact]
@@ -81,12 +84,13 @@ namespace Tests
             Api.AddFile(Api.AppOne, fileSetId, "contract.txt", Text);
             var accessToken = Api.CreateAccess(Api.AppOne, fileSetId, DateTime.UtcNow.AddHours(1));
 
-            var single = Api.Download(Api.AppOne, accessToken)["Result"];
+            var single = Api.Download(Api.AppOne, accessToken).Body["Result"];
             Assert.Equal("contract.txt", (string) single["Name"]);
             Assert.Equal(Text, (byte[]) single["Content"]);
+            Assert.Equal(Database.Scalar(Api.ServiceDatabase, "SELECT d.\"Id\" FROM dbo.\"Download\" d JOIN dbo.\"AccessToken\" t ON t.\"Id\" = d.\"AccessTokenId\" WHERE t.\"AccessToken\" = @token", ("token", accessToken)), (Guid) single["DownloadId"]);
 
             Api.AddFile(Api.AppOne, fileSetId, "annex.bin", new byte[] { 0, 1, 2 });
-            var bundle = Api.Download(Api.AppOne, accessToken)["Result"];
+            var bundle = Api.Download(Api.AppOne, accessToken).Body["Result"];
             Assert.Equal("Bundle.zip", (string) bundle["Name"]);
             using (var zip = new ZipArchive(new MemoryStream((byte[]) bundle["Content"])))
             {
@@ -94,8 +98,8 @@ namespace Tests
             }
             Assert.Equal(2L, Database.Scalar(Api.ServiceDatabase, "SELECT count(*) FROM dbo.\"Download\" d JOIN dbo.\"AccessToken\" t ON t.\"Id\" = d.\"AccessTokenId\" WHERE t.\"AccessToken\" = @token", ("token", accessToken)));
 
-            AssertError(Api.Download(Api.AppOne, "no-such-token"), "AccessTokenDoesNotExist");
-            AssertError(Api.Download(Api.AppOne, Api.CreateAccess(Api.AppOne, fileSetId, DateTime.UtcNow.AddHours(-1))), "AccessTokenExpired");
+            AssertError(Api.Download(Api.AppOne, "no-such-token"), 404, "AccessTokenDoesNotExist");
+            AssertError(Api.Download(Api.AppOne, Api.CreateAccess(Api.AppOne, fileSetId, DateTime.UtcNow.AddHours(-1))), 409, "AccessTokenExpired");
         }
 
         [Fact]
@@ -107,7 +111,7 @@ namespace Tests
             var folder = Path.Combine(Api.AppOneStorage, fileSetId.ToString().Substring(0, 2), fileSetId.ToString().Substring(2, 2), fileSetId.ToString());
             Assert.True(Directory.Exists(folder));
 
-            AssertError(Api.Send(HttpMethod.Delete, "FileSet/Delete/" + fileSetId, Api.AppTwo).Body, "ApplicationDoesNotMatch");
+            AssertError(Api.Send(HttpMethod.Delete, "FileSet/Delete/" + fileSetId, Api.AppTwo), 409, "ApplicationDoesNotMatch");
             Assert.Equal(201, Api.Send(HttpMethod.Delete, "FileSet/Delete/" + fileSetId, Api.AppOne).Status);
 
             Assert.False(Directory.Exists(folder));
@@ -128,13 +132,14 @@ namespace Tests
             var fileSetId = Api.CreateFileSet(Api.AppOne, "Names");
             var otherSet = Api.CreateFileSet(Api.AppOne, "Other names");
             Api.AddFile(Api.AppOne, otherSet, "a.txt", Text);
-            foreach (var name in new[] { "a.txt", "a.txt", "A.txt", "x:y.txt", "dir/b.txt" })
+            var longName = new string('n', 226) + ".txt";
+            foreach (var name in new[] { "a.txt", "a.txt", "A.txt", "x:y.txt", "dir/b.txt", longName })
             {
                 Api.AddFile(Api.AppOne, fileSetId, name, Text);
             }
 
             var names = Database.Scalar(Api.ServiceDatabase, "SELECT string_agg(\"Name\", ',' ORDER BY \"Name\") FROM dbo.\"File\" WHERE \"FileSetId\" = @id", ("id", fileSetId));
-            Assert.Equal("A.txt,a.txt,a.txt_dupe,b.txt,xy.txt", names);
+            Assert.Equal("A.txt,a.txt,a.txt_dupe,b.txt," + longName.Substring(0, 200) + ",xy.txt", names);
         }
     }
 }

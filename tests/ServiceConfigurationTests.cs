@@ -35,6 +35,17 @@ namespace Tests
         }
 
         [Fact]
+        public void StorageFailureAnswersItsOwnErrorAndKeepsNoFileRow()
+        {
+            var fileSetId = Api.CreateFileSet("app-three-token", "Unreachable vault");
+            WithConfiguration(config => config.Replace("<location>http://127.0.0.1:8200</location>", "<location>http://127.0.0.1:9</location>"), () =>
+            {
+                Assert.Equal("Unknown (HttpRequestException)", (string) Api.AddFile("app-three-token", fileSetId, "contract.txt", new byte[] { 1 })["ErrorId"]);
+                Assert.Equal(0L, Database.Scalar(Api.ServiceDatabase, "SELECT count(*) FROM dbo.\"File\" WHERE \"FileSetId\" = @id", ("id", fileSetId)));
+            });
+        }
+
+        [Fact]
         public void CleanupJobRemovesExpiredSetsWithTheirFiles()
         {
             var fileSetId = Api.CreateFileSet(Api.AppOne, "Expiring");

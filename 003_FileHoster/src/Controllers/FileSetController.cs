@@ -42,7 +42,7 @@ namespace FileHoster.Controllers
                 WasSuccessful = true
             };
 
-            SLog.Debug(string.Format("{0} - {1}/{2} created with Id   ", "END", "FileSetController", "Create"));
+            SLog.Debug(string.Format("{0} - {1}/{2} created with Id {3} ", "END", "FileSetController", "Create", result.Result.FileSetId));
 
             // Replies 201 Created and wraps the service result in BaseResult with WasSuccessful
             // set.

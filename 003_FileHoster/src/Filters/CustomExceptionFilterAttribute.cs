@@ -50,8 +50,8 @@ namespace FileHoster.Filters
                 context.ActionContext.RequestContext.RouteData.Values[TokenFilterAttribute.RequestId].ToString());
 
             SLog.Error($"An error occurred, returning result: {result.ToJson()}", context.Exception);
-            // Every error is sent as HTTP 500, whatever SuggestedStatusCode says.
-            context.Response = context.Request.CreateResponse(HttpStatusCode.InternalServerError, FromResult(result));
+            // A SupportIdException is sent with its SuggestedStatusCode, every other error as HTTP 500.
+            context.Response = context.Request.CreateResponse(exception?.SuggestedStatusCode ?? HttpStatusCode.InternalServerError, FromResult(result));
         }
 
         private static HttpError FromResult(BaseResult<IBaseResult> result)

@@ -101,7 +101,7 @@ namespace FileHoster.Services
                     DbFile fileSetEntry;
                     // Repeats until one pass leaves the name unchanged. Each pass records the name
                     // from its start, then strips invalid characters, appends "_dupe" if that name
-                    // is already used in the set, and cuts the name to 255 characters. "report.pdf", when
+                    // is already used in the set, and cuts the name to 200 characters. "report.pdf", when
                     // taken, becomes "report.pdf_dupe" on one pass, and the next pass checks that
                     // name in turn.
                     do
@@ -125,10 +125,10 @@ namespace FileHoster.Services
                         if (existingFiles)
                             fileName += "_dupe";
 
-                        // Names are capped at 255 characters. A 300-character name is cut to 255,
+                        // Names are capped at 200 characters. A 300-character name is cut to 200,
                         // and the next pass checks the shortened name for collisions again.
-                        if (fileName.Length >= 256)
-                            fileName = fileName.Substring(0, 255);
+                        if (fileName.Length > 200)
+                            fileName = fileName.Substring(0, 200);
 
                     } while (fileSetEntry.Name != fileName);
 
@@ -157,8 +157,12 @@ namespace FileHoster.Services
                         }
                         catch { }
 
-                        dbContext.RemoveFromDb(fileSetEntry);
-                        dbContext.SaveChanges();
+                        // The row is removed only when it was added before the failure.
+                        if (!dbContext.IsDetached(fileSetEntry))
+                        {
+                            dbContext.RemoveFromDb(fileSetEntry);
+                            dbContext.SaveChanges();
+                        }
                         throw;
                     }
                     return null;
@@ -350,6 +354,7 @@ namespace FileHoster.Services
                 // attempts leave no download record.
                 dbContext.AddToDb(newEntry);
                 dbContext.SaveChanges();
+                result.DownloadId = newEntry.Id;
 
                 return result;
             }, "DownloadAsSingleFile");

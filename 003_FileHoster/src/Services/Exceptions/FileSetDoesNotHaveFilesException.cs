@@ -9,7 +9,7 @@ namespace FileHoster.Services.Exceptions
         /// Maps to 409 when a set has no files.
         /// </summary>
         public FileSetDoesNotHaveFilesException(Guid fileSetId)
-            : base($"FileSet with ID {fileSetId} does have any files",
+            : base($"FileSet with ID {fileSetId} does not have any files",
                 ErrorIds.FileSetDoesNotHaveFiles)
         {
             SuggestedStatusCode = HttpStatusCode.Conflict;
