@@ -163,14 +163,15 @@ namespace Tests
             Assert.Null(loader.Load<CallbackSenderPluginWrapper>(Libraries.Plugin("ExamplePlugins.NoSuchType")));
             Assert.Null(loader.Load<CallbackSenderPluginWrapper>(new PluginSettings { Assembly = "missing.dll", Type = "T", Enabled = true }));
 
+            var decrypting = new PluginLoader<ICallbackSenderPlugin>(new Lazy<IStringDecryptor>(() => new PrefixingDecryptor()));
             PluginSettings Configured(string setting) =>
-                new PluginSettings { Assembly = typeof(UnconfigurablePlugin).Assembly.Location, Type = typeof(UnconfigurablePlugin).FullName, Enabled = true, Settings = new XElement("Settings", new XElement(setting)) };
+                new PluginSettings { Assembly = typeof(UnconfigurablePlugin).Assembly.Location, Type = typeof(UnconfigurablePlugin).FullName, Enabled = true, Settings = new XElement("Settings", new XElement(setting), new XElement("Password", "Sec2:cipher")) };
             var memory = new log4net.Appender.MemoryAppender();
             BasicConfigurator.Configure(memory);
             try
             {
-                Assert.Null(loader.Load<CallbackSenderPluginWrapper>(Configured("Broken")));
-                loader.Load<CallbackSenderPluginWrapper>(Configured("Unsupported")).SendCallbackAsync("http://h/kept", CancellationToken.None).Wait();
+                Assert.Null(decrypting.Load<CallbackSenderPluginWrapper>(Configured("Broken")));
+                decrypting.Load<CallbackSenderPluginWrapper>(Configured("Unsupported")).SendCallbackAsync("http://h/kept", CancellationToken.None).Wait();
             }
             finally
             {
@@ -178,6 +179,8 @@ namespace Tests
             }
             Assert.Equal("http://h/kept", UnconfigurablePlugin.LastUri);
             Assert.Contains(memory.GetEvents(), e => e.RenderedMessage == "ICallbackSenderPlugin does not have implemented OverrideConfig");
+            Assert.Contains(memory.GetEvents(), e => e.RenderedMessage.StartsWith("Configuring plugin ICallbackSenderPlugin"));
+            Assert.DoesNotContain(memory.GetEvents(), e => e.RenderedMessage.Contains("plain-cipher"));
         }
     }
 
@@ -200,6 +203,11 @@ namespace Tests
             if (settings.Element("Broken") != null) throw new InvalidOperationException();
             throw new NotImplementedException();
         }
+    }
+
+    public class PrefixingDecryptor : IStringDecryptor
+    {
+        public string Decrypt(string encryptedString) => "plain-" + encryptedString;
     }
 
     public class LoggingTests

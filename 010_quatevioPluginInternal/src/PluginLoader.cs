@@ -66,6 +66,9 @@ namespace quatevio.Plugin.Internal
 				// has the plugin settings? our out object is the wrapper instance.
 				if (!plugin.OverrideConfigSupported || pluginSettings.Settings == null) return plugin; 
 
+				// The settings are logged as configured, before their encrypted values are decrypted.
+				var configuredSettings = pluginSettings.Settings.ToString();
+
 				// decrypt encrypted xml-Values
 				foreach (var xElement in pluginSettings.Settings.Elements())
 				{
@@ -86,7 +89,7 @@ namespace quatevio.Plugin.Internal
 				}
 				
 				// override plugin settings
-				_log.Trace($"Configuring plugin {_pluginType.Name} with '{pluginSettings.Settings}'");
+				_log.Trace($"Configuring plugin {_pluginType.Name} with '{configuredSettings}'");
 				try
 				{
 					plugin.OverrideConfig(pluginSettings.Settings);
