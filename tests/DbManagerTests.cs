@@ -34,6 +34,7 @@ namespace Tests
                 Assert.Equal(0, Database.RunDbManager("-op=update", "-cm=MsSql", "-cs=" + Database.ConnectionString(database), "-outputFile=" + temp.File("update.sql")));
 
                 Assert.Contains("CREATE TABLE [dbo].[FileSet]", File.ReadAllText(temp.File("update.sql")));
+                Assert.Contains("[MaximumDownloads] [int]", File.ReadAllText(temp.File("update.sql")));
                 Assert.False(Database.Exists(database));
             }
         }

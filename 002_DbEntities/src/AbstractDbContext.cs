@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity;
@@ -25,7 +26,7 @@ namespace DbEntities
         /// Shared by every context instance and keyed only by CLR type. It fills lazily from
         /// GetTableName.
         /// </summary>
-        public static Dictionary<Type, string> TableNames;
+        public static ConcurrentDictionary<Type, string> TableNames;
 
         /// <summary>
         /// contextOwnsConnection is true, so disposing the context also disposes the connection
@@ -45,7 +46,7 @@ namespace DbEntities
         static AbstractDbContext()
         {
             SLog = LogManager.GetLogger("AbstractDbContext");
-            TableNames = new Dictionary<Type, string>();
+            TableNames = new ConcurrentDictionary<Type, string>();
         }
 
         #region Fields

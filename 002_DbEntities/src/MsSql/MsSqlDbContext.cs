@@ -8,6 +8,8 @@ namespace DbEntities.MsSql
 {
     public class MsSqlDbContext : AbstractDbContext
     {
+        private readonly CreateDatabaseCollationInterceptor _collationInterceptor;
+
         static MsSqlDbContext()
         {
             // A null initializer means EF never creates or checks the database, so the schema
@@ -19,10 +21,20 @@ namespace DbEntities.MsSql
         {
             if (!string.IsNullOrWhiteSpace(collation))
             {
-                // Registration is process-wide and never removed, so each context constructed with
-                // a collation adds another interceptor.
-                DbInterception.Add(new CreateDatabaseCollationInterceptor(collation));
+                // Registration is process-wide; the interceptor is removed again when this context
+                // is disposed.
+                _collationInterceptor = new CreateDatabaseCollationInterceptor(collation);
+                DbInterception.Add(_collationInterceptor);
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (_collationInterceptor != null)
+            {
+                DbInterception.Remove(_collationInterceptor);
+            }
+            base.Dispose(disposing);
         }
 
         /// <summary>

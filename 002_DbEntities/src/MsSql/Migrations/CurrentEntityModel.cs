@@ -41,7 +41,7 @@ namespace DbEntities.MsSql.Migrations
             AddColumn("dbo.File", "RelativePathAndFilename", c => c.String(nullable: false, maxLength: 1000));
             AddColumn("dbo.FileSet", "DownloadUrl", c => c.String(maxLength: 200));
             AddColumn("dbo.FileSet", "RootPath", c => c.String(nullable: false, maxLength: 200));
-            AddColumn("dbo.AccessToken", "MaximumDownloads", c => c.DateTime());
+            AddColumn("dbo.AccessToken", "MaximumDownloads", c => c.Int());
             AddColumn("dbo.AccessToken", "DateTimeExpiresUtc", c => c.DateTime(nullable: false));
             AddColumn("dbo.AccessToken", "ExternalCreated", c => c.DateTime(nullable: false));
             DropIndex("dbo.FileSet", "IX_FileSet_ExternalId");

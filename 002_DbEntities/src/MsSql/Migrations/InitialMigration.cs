@@ -18,7 +18,7 @@ namespace DbEntities.MsSql.Migrations
                         FileSetId = c.Guid(nullable: false),
                         ExternalCreated = c.DateTime(nullable: false),
                         DateTimeExpiresUtc = c.DateTime(nullable: false),
-                        MaximumDownloads = c.DateTime(),
+                        MaximumDownloads = c.Int(),
                         ExternalId = c.String(maxLength: 200),
                         AccessToken = c.String(maxLength: 100),
                     })
