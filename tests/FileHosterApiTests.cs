@@ -133,13 +133,13 @@ namespace Tests
             var otherSet = Api.CreateFileSet(Api.AppOne, "Other names");
             Api.AddFile(Api.AppOne, otherSet, "a.txt", Text);
             var longName = new string('n', 226) + ".txt";
-            foreach (var name in new[] { "a.txt", "a.txt", "A.txt", "x:y.txt", "dir/b.txt", longName })
+            foreach (var name in new[] { "a.txt", "a.txt", "A.txt", "x:y.txt", "dir/b.txt", longName, longName, longName })
             {
                 Api.AddFile(Api.AppOne, fileSetId, name, Text);
             }
 
-            var names = Database.Scalar(Api.ServiceDatabase, "SELECT string_agg(\"Name\", ',' ORDER BY \"Name\") FROM dbo.\"File\" WHERE \"FileSetId\" = @id", ("id", fileSetId));
-            Assert.Equal("A.txt,a.txt,a.txt_dupe,b.txt," + longName.Substring(0, 200) + ",xy.txt", names);
+            var names = Database.Scalar(Api.ServiceDatabase, "SELECT string_agg(\"Name\", ',' ORDER BY \"Name\" COLLATE \"C\") FROM dbo.\"File\" WHERE \"FileSetId\" = @id", ("id", fileSetId));
+            Assert.Equal("A.txt,a.txt,a.txt_dupe,b.txt," + longName.Substring(0, 190) + "_dupe_dupe," + longName.Substring(0, 195) + "_dupe," + longName.Substring(0, 200) + ",xy.txt", names);
         }
     }
 }

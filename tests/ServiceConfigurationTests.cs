@@ -58,6 +58,14 @@ namespace Tests
                 Thread.Sleep(3000);
                 Assert.Equal(0L, Database.Scalar(Api.ServiceDatabase, "SELECT count(*) FROM dbo.\"FileSet\" WHERE \"Id\" = @id", ("id", fileSetId)));
                 Assert.False(Directory.Exists(folder));
+
+                // A half-written save is refused, and the previous configuration's job keeps running.
+                File.WriteAllText(Api.ConfigFile, File.ReadAllText(Api.ConfigFile).Substring(0, 300));
+                Thread.Sleep(1000);
+                var laterSetId = Api.CreateFileSet(Api.AppOne, "Expiring later");
+                Api.Expire(laterSetId);
+                Thread.Sleep(4000);
+                Assert.Equal(0L, Database.Scalar(Api.ServiceDatabase, "SELECT count(*) FROM dbo.\"FileSet\" WHERE \"Id\" = @id", ("id", laterSetId)));
             });
         }
     }

@@ -12,6 +12,7 @@ namespace FileHoster
             var data = new byte[length];
             // Non-zero bytes keep each value in the range 1 to 255.
             rng.GetNonZeroBytes(data);
+            rng.Dispose();
 
             var result = new StringBuilder(length);
             foreach (var b in data)

@@ -150,7 +150,7 @@ namespace FileHoster.Controllers
                 byte[] content = await file.ReadAsByteArrayAsync();
                 // Content-Disposition file names are usually quoted, for example "a.txt" with the
                 // quotes, so the quotes are stripped before storing.
-                service.StoreFile(GetAuthenticatedApplication(), id, file.Headers.ContentDisposition.FileName.Replace("\"", String.Empty), content);
+                service.StoreFile(GetAuthenticatedApplication(), id, file.Headers.ContentDisposition?.FileName?.Replace("\"", String.Empty), content);
             }
 
             result.WasSuccessful = true;

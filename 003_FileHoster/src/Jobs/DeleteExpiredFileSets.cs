@@ -20,10 +20,12 @@ namespace FileHoster.Jobs
             var now = DateTime.UtcNow;
 
             // The query is grouped and materialized before any deletion begins, so the context
-            // used to read is not also used to write.
-            var expiredFileSetGroupsForApplication = (from fs in dbProvider.GetDbContext().FileSets
+            // used to read is not also used to write, and it is disposed once read.
+            var readContext = dbProvider.GetDbContext();
+            var expiredFileSetGroupsForApplication = (from fs in readContext.FileSets
                                                       where (fs.ExpirationDateTimeUtc < now)
                                                       select new FileSetWithApplication { FileSetId = fs.Id, ApplicationId = fs.ApplicationId }).GroupBy(fs => fs.ApplicationId).ToList();
+            readContext.Dispose();
 
             var applicationResolver = ServiceRegistry<IBaseService>.Get<IApplicationResolver>();
             var fileSetService = ServiceRegistry<IBaseService>.Get<IFileSetService>();

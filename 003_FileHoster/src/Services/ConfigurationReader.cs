@@ -41,6 +41,11 @@ namespace FileHoster.Services
         /// The lock is static, so reloads from any instance never overlap.
         /// </summary>
         private static object _lock = new object();
+
+        /// <summary>
+        /// The interval of the cleanup job that the last successful Update started.
+        /// </summary>
+        private static double _cleanupIntervalInHours;
         #endregion
 
 
@@ -100,10 +105,23 @@ namespace FileHoster.Services
             }
 
             var watcher = new FileSystemWatcher(directory, fileName);
-            // One save can raise several Changed events, and each one reruns the full Update.
+            // One save can raise several Changed events, and each one reruns the full Update. A
+            // failed reload leaves the previous configuration in force and starts its cleanup job
+            // again, under the same lock, so that no other reload starts a job in between.
             watcher.Changed += (sender, args) =>
             {
-                Update();
+                lock (_lock)
+                {
+                    try
+                    {
+                        Update();
+                    }
+                    catch (Exception ex)
+                    {
+                        SLog.Error(string.Format("failed to load configuration from '{0}', the previous one stays in use", _globalConfigPath), ex);
+                        ActionRunner.StartTimedJob("DeleteExpiredFileSets", _cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
+                    }
+                }
             };
             return watcher;
         }
@@ -118,7 +136,7 @@ namespace FileHoster.Services
             lock (_lock)
             {
                 // Timed jobs are stopped first. If any later step throws, they stay stopped until
-                // a later successful Update.
+                // a later successful Update, or until the change event starts the cleanup job again.
                 ActionRunner.StopTimedJobs();
                 SLog.Debug(string.Format("load configuration from '{0}'", _globalConfigPath));
                 // The read is retried because an editor may still hold the file while the change
@@ -146,6 +164,7 @@ namespace FileHoster.Services
                 // The cleanup job restarts with the interval just read, which may differ from the
                 // previous one.
                 ActionRunner.StartTimedJob("DeleteExpiredFileSets", cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
+                _cleanupIntervalInHours = cleanupIntervalInHours;
               
                 SLog.Debug(string.Format("done loading configuration from '{0}'", _globalConfigPath));
             }

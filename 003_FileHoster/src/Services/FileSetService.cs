@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using DataContracts;
 using DbEntities;
@@ -101,9 +102,9 @@ namespace FileHoster.Services
                     DbFile fileSetEntry;
                     // Repeats until one pass leaves the name unchanged. Each pass records the name
                     // from its start, then strips invalid characters, appends "_dupe" if that name
-                    // is already used in the set, and cuts the name to 200 characters. "report.pdf", when
-                    // taken, becomes "report.pdf_dupe" on one pass, and the next pass checks that
-                    // name in turn.
+                    // is already used in the set, and cuts the name to 200 characters before its
+                    // trailing "_dupe" suffixes. "report.pdf", when taken, becomes "report.pdf_dupe"
+                    // on one pass, and the next pass checks that name in turn.
                     do
                     {
                         // Add the file to the data access layer.
@@ -126,9 +127,11 @@ namespace FileHoster.Services
                             fileName += "_dupe";
 
                         // Names are capped at 200 characters. A 300-character name is cut to 200,
-                        // and the next pass checks the shortened name for collisions again.
+                        // and the next pass checks the shortened name for collisions again. The cut
+                        // keeps the trailing "_dupe" suffixes, so a taken 200-character name becomes
+                        // its first 195 characters with "_dupe".
                         if (fileName.Length > 200)
-                            fileName = fileName.Substring(0, 200);
+                            fileName = fileName.Remove(Math.Max(0, Regex.Match(fileName, "(_dupe)*$").Index - (fileName.Length - 200)), fileName.Length - 200);
 
                     } while (fileSetEntry.Name != fileName);
 

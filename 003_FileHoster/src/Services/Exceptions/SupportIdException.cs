@@ -12,7 +12,7 @@ namespace FileHoster.Services.Exceptions
     public class SupportIdException : ApplicationException
     {
         /// <summary>
-        /// Random is not thread-safe, and this shared instance is used without a lock.
+        /// Random is not thread-safe, so this shared instance is used under a lock.
         /// </summary>
         private static readonly Random SRnd = new Random();
         public HttpStatusCode SuggestedStatusCode = HttpStatusCode.InternalServerError;
@@ -37,7 +37,7 @@ namespace FileHoster.Services.Exceptions
         private static string GenerateSupportId()
         {
             // The upper bound is exclusive, so ids range from 100000 to 999998.
-            return SRnd.Next(100000, 999999).ToString();
+            lock (SRnd) return SRnd.Next(100000, 999999).ToString();
         }
     }
 }
