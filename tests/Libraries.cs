@@ -55,7 +55,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Receives callbacks on 127.0.0.1: keeps each request's path with its Authorization and
+    /// Receives callbacks on 127.0.0.1, also as their proxy for any host: keeps each request's path with its Authorization and
     /// X-Callback-Plugin headers; a path with "status/NNN" answers NNN, one with "slow" waits.
     /// </summary>
     public class CallbackReceiver : IDisposable
@@ -70,7 +70,7 @@ namespace Tests
             port.Start();
             Address = $"http://127.0.0.1:{((IPEndPoint) port.LocalEndpoint).Port}/";
             port.Stop();
-            _listener.Prefixes.Add(Address);
+            _listener.Prefixes.Add(Address.Replace("127.0.0.1", "*"));
             _listener.Start();
             Task.Run(async () =>
             {

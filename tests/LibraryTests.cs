@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Mail;
 using System.Text;
@@ -110,8 +111,9 @@ namespace Tests
                 sender.SendCallbackAsync(receiver.Address + "plugin/2", options, CancellationToken.None).Wait();
                 var failed = Assert.ThrowsAny<Exception>(() => sender.SendCallbackAsync(receiver.Address + "status/503", options, CancellationToken.None).GetAwaiter().GetResult());
                 var cancelled = Assert.ThrowsAny<Exception>(() => sender.SendCallbackAsync(receiver.Address + "slow", options, new CancellationTokenSource(300).Token).GetAwaiter().GetResult());
+                sender.SendCallbackWithProxyAsync("http://callbacks.invalid/through-proxy", new WebProxy(receiver.Address), options, CancellationToken.None).Wait();
 
-                Assert.Equal(new[] { "/basic/1 Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("corp\\alice:pw")), "/plugin/2 from-plugin", "/status/503", "/slow" }, receiver.Requests.ToArray());
+                Assert.Equal(new[] { "/basic/1 Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("corp\\alice:pw")), "/plugin/2 from-plugin", "/status/503", "/slow", "/through-proxy" }, receiver.Requests.ToArray());
                 Assert.IsType<HttpRequestException>(failed);
                 Assert.IsType<TimeoutException>(cancelled);
             }

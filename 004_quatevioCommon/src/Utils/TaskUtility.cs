@@ -15,7 +15,10 @@ namespace quatevio.Common.Utils
         public Task<T> RunWithTimeout<T>(Task<T> task, int durationInMillis)
         {
             var cts = new CancellationTokenSource(durationInMillis);
-            return RunWithCancellation(task, cts.Token);
+            var result = RunWithCancellation(task, cts.Token);
+            // The token source and its timer are released once the returned task has finished.
+            result.ContinueWith(_ => cts.Dispose());
+            return result;
         }
         
         public Task<T> RunWithCancellation<T>(Task<T> task, CancellationToken cancellationToken)

@@ -28,6 +28,7 @@ namespace quatevio.Common.Callback.Sender
         private readonly Lazy<IPluginLoader<ICallbackSenderPlugin>> _pluginLoader;
         private readonly Lazy<IHttpCallbackModeProvider> _callbackModeProvider;
         private static HttpClient _sHttpClient;
+        private static Uri _sHttpClientProxyAddress;
 
 		public CallbackSenderService(ILogExtended log, 
 			ICallbackUrlPatternMatcher urlPatternMatcher, 
@@ -108,10 +109,13 @@ namespace quatevio.Common.Callback.Sender
 					throw new TimeoutException("The callback timed out.");
 				}
 
-				_log.InfoDelayed(response.RequestMessage == null ? null : $"Method: {response.RequestMessage.Method}, RequestUri: '{response.RequestMessage.RequestUri}'");
-				_log.Trace($"Callback responded with '{response.StatusCode}'.");
+				using (response)
+				{
+					_log.InfoDelayed(response.RequestMessage == null ? null : $"Method: {response.RequestMessage.Method}, RequestUri: '{response.RequestMessage.RequestUri}'");
+					_log.Trace($"Callback responded with '{response.StatusCode}'.");
 
-				response.EnsureSuccessStatusCode();
+					response.EnsureSuccessStatusCode();
+				}
 			}
 		}
 
@@ -153,7 +157,8 @@ namespace quatevio.Common.Callback.Sender
         {
 			var newMode = _callbackModeProvider.Value.Get();
 
-			if (_sCurrentMode != newMode)
+			// The cached client is replaced when the mode or the proxy differs from its own.
+			if (_sCurrentMode != newMode || _sHttpClientProxyAddress != proxy?.Address)
             {
 				_log.Trace("Dispose HttpClient instance...");
 				_sHttpClient?.Dispose();
@@ -166,6 +171,7 @@ namespace quatevio.Common.Callback.Sender
 
 			var client = new HttpClient(_messageHandlerProvider.Value.Get(newMode, proxy), true);
 			_sHttpClient = client;
+			_sHttpClientProxyAddress = proxy?.Address;
 			_log.Trace("Cache HttpClient instance...");
 			return client;
 		}
