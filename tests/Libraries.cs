@@ -55,8 +55,9 @@ namespace Tests
     }
 
     /// <summary>
-    /// Receives callbacks on 127.0.0.1, also as their proxy for any host: keeps each request's path with its Authorization and
-    /// X-Callback-Plugin headers; a path with "status/NNN" answers NNN, one with "slow" waits.
+    /// Receives callbacks on 127.0.0.1, also as their proxy for any host: keeps each request's path
+    /// with its Authorization and X-Callback-Plugin headers; a path with "status/NNN" answers NNN,
+    /// one with "slow" waits.
     /// </summary>
     public class CallbackReceiver : IDisposable
     {
