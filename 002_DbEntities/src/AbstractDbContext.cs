@@ -44,7 +44,7 @@ namespace DbEntities
 
         static AbstractDbContext()
         {
-            SLog = LogManager.GetLogger("AbstractDbContext");
+            SLog = LogManager.GetLogger(nameof(AbstractDbContext));
             TableNames = new ConcurrentDictionary<Type, string>();
         }
 
@@ -208,8 +208,7 @@ namespace DbEntities
 
         public bool IsDetached<T>(T entity) where T : class
         {
-            var entityEntry = Entry(entity);
-            return entityEntry.State == EntityState.Detached;
+            return Entry(entity).State == EntityState.Detached;
         }
 
         /// <summary>
@@ -268,7 +267,7 @@ namespace DbEntities
 
             var metadata = ((IObjectContextAdapter)this).ObjectContext.MetadataWorkspace;
             // Single throws if the type is not mapped in this model.
-            var objectItemCollection = ((ObjectItemCollection)metadata.GetItemCollection(DataSpace.OSpace));
+            var objectItemCollection = (ObjectItemCollection)metadata.GetItemCollection(DataSpace.OSpace);
             //Get entity type from mapping
             var entityType = metadata.GetItems<EntityType>(DataSpace.OSpace)
                 .Single(e => objectItemCollection.GetClrType(e) == type);

@@ -99,8 +99,7 @@ namespace DbEntities
         public static T AddToDb<T>(this IAbstractDbContext ctx, T item) where T : class
         {
             // Only marks the item as Added. Nothing is written until SaveChanges.
-            var result = ctx.Set<T>().Add(item);
-            return result;
+            return ctx.Set<T>().Add(item);
         }
 
         public static void RemoveFromDb<T>(this IAbstractDbContext ctx, Expression<Func<T, bool>> whereExpression) where T : class
