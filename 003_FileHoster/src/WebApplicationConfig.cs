@@ -7,6 +7,7 @@ using log4net;
 using log4net.Config;
 
 using FileHoster.Services;
+using FileHoster.Services.Logging;
 using FileHoster.Jobs;
 using FileHoster.Filters;
 
@@ -57,11 +58,11 @@ namespace FileHoster
 
             var globalConfigPath = Path.Combine(environmentDataPath, "_global.xml");
 
-            var appplicationName = "Quatevio FileHoster";
+            var applicationName = "Quatevio FileHoster";
             // Makes the name available to log4net layouts as the applicationName property.
-            GlobalContext.Properties["applicationName"] = appplicationName;
+            GlobalContext.Properties[LogUtils.LogPropertyApplicationName] = applicationName;
 
-            ServiceRegistry<IBaseService>.Register<IInformationService>(new InformationService(appplicationName, Assembly.GetExecutingAssembly().GetName().Version.ToString()));
+            ServiceRegistry<IBaseService>.Register<IInformationService>(new InformationService(applicationName, Assembly.GetExecutingAssembly().GetName().Version.ToString()));
             // The constructor loads the global config and registers the application resolver and
             // database provider, so a missing or invalid file fails startup here.
             ServiceRegistry<IBaseService>.Register<IConfigurationReader>(new ConfigurationReader(globalConfigPath));

@@ -8,6 +8,7 @@ using FileHoster.Filters;
 using FileHoster.Models;
 using FileHoster.Services;
 using FileHoster.Services.Exceptions;
+using FileHoster.Services.Logging;
 using System.Web.Http.Description;
 using System.Web.Script.Serialization;
 using DataContracts;
@@ -21,7 +22,7 @@ namespace FileHoster.Controllers
     /// </summary>
     public class FileSetController : ApiController
     {
-        private static readonly ILog SLog = LogManager.GetLogger("FileSetController");
+        private static readonly ILog SLog = LogManager.GetLogger(nameof(FileSetController));
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
 
         [ResponseType(typeof(BaseResult<FileSetCreateResult>))]
@@ -31,7 +32,7 @@ namespace FileHoster.Controllers
             // The guard avoids serializing the request body to JSON when debug logging is off.
             if (SLog.IsDebugEnabled)
             {
-                SLog.Debug(string.Format("{0} - {1}/{2} with {3} ", "START", "FileSetController", "Create", Serializer.Serialize(fileSetCreateInformation)));
+                SLog.Debug(string.Format("{0} - {1}/{2} with {3} ", LogUtils.LogStart, nameof(FileSetController), nameof(Create), Serializer.Serialize(fileSetCreateInformation)));
             }
 
             var fileSetService = ServiceRegistry<IBaseService>.Get<IFileSetService>();
@@ -42,7 +43,7 @@ namespace FileHoster.Controllers
                 WasSuccessful = true
             };
 
-            SLog.Debug(string.Format("{0} - {1}/{2} created with Id {3} ", "END", "FileSetController", "Create", result.Result.FileSetId));
+            SLog.Debug(string.Format("{0} - {1}/{2} created with Id {3} ", LogUtils.LogEnd, nameof(FileSetController), nameof(Create), result.Result.FileSetId));
 
             // Replies 201 Created and wraps the service result in BaseResult with WasSuccessful
             // set.
@@ -55,7 +56,7 @@ namespace FileHoster.Controllers
         {
             // The id here is an access token, not a file set Guid, so it ends up in the debug log
             // as plain text.
-            SLog.Debug(string.Format("{0} - {1}/{2} for token '{3}' ", "START", "FileSetController", "DownloadAsSingleFile", id));
+            SLog.Debug(string.Format("{0} - {1}/{2} for token '{3}' ", LogUtils.LogStart, nameof(FileSetController), nameof(DownloadAsSingleFile), id));
 
             var fileSetService = ServiceRegistry<IBaseService>.Get<IFileSetService>();
 
@@ -65,7 +66,7 @@ namespace FileHoster.Controllers
                 WasSuccessful = true
             };
 
-            SLog.Debug(string.Format("{0} - {1}/{2} for token '{3}' ", "END", "FileSetController", "DownloadAsSingleFile", id));
+            SLog.Debug(string.Format("{0} - {1}/{2} for token '{3}' ", LogUtils.LogEnd, nameof(FileSetController), nameof(DownloadAsSingleFile), id));
 
             return Content(HttpStatusCode.OK, result);
         }
@@ -76,7 +77,7 @@ namespace FileHoster.Controllers
         {
             if (SLog.IsDebugEnabled)
             {
-                SLog.Debug(string.Format("{0} - {1}/{2} with '{3}' ", "START", "FileSetController", "CreateAccess", Serializer.Serialize(createInformation)));
+                SLog.Debug(string.Format("{0} - {1}/{2} with '{3}' ", LogUtils.LogStart, nameof(FileSetController), nameof(CreateAccess), Serializer.Serialize(createInformation)));
             }
 
             var result = new BaseResult<AccessTokenResult> { Result = new AccessTokenResult() };
@@ -87,7 +88,7 @@ namespace FileHoster.Controllers
 
             if (SLog.IsDebugEnabled)
             {
-                SLog.Debug(string.Format("{0} - {1}/{2} token {3} ", "END", "FileSetController", "CreateAccess", result.Result.AccessToken));
+                SLog.Debug(string.Format("{0} - {1}/{2} token {3} ", LogUtils.LogEnd, nameof(FileSetController), nameof(CreateAccess), result.Result.AccessToken));
             }
 
             return Content(HttpStatusCode.Created, result);
@@ -100,7 +101,7 @@ namespace FileHoster.Controllers
         [ResponseType(typeof(BaseResult<IBaseResult>))]
         public async Task<IHttpActionResult> AddFile(Guid id)
         {
-            SLog.Debug(string.Format("{0} - {1}/{2} for id '{3}' ", "START", "FileSetController", "AddFile", id));
+            SLog.Debug(string.Format("{0} - {1}/{2} for id '{3}' ", LogUtils.LogStart, nameof(FileSetController), nameof(AddFile), id));
             // With no body there is nothing to store, so the request is rejected as 400 Bad
             // Request.
             if (Request.Content == null)
@@ -129,7 +130,7 @@ namespace FileHoster.Controllers
                 reqStream.Position = 0;
             }
 
-            var filesToRead = (await Request.Content.ReadAsMultipartAsync());
+            var filesToRead = await Request.Content.ReadAsMultipartAsync();
 
             // Zero parts or more than one part are both refused with 400. Because of this check
             // the loop below runs exactly once.
@@ -154,7 +155,7 @@ namespace FileHoster.Controllers
             }
 
             result.WasSuccessful = true;
-            SLog.Debug(string.Format("{0} - {1}/{2} for id '{3}' ", "END", "FileSetController", "AddFile", id));
+            SLog.Debug(string.Format("{0} - {1}/{2} for id '{3}' ", LogUtils.LogEnd, nameof(FileSetController), nameof(AddFile), id));
 
             return Content(HttpStatusCode.OK, result);
         }
@@ -169,7 +170,7 @@ namespace FileHoster.Controllers
         [HttpDelete]
         public IHttpActionResult Delete(Guid id)
         {
-            SLog.Debug(string.Format("{0} - {1}/{2} with id '{3}' ", "START", "FileSetController", "Delete", id));
+            SLog.Debug(string.Format("{0} - {1}/{2} with id '{3}' ", LogUtils.LogStart, nameof(FileSetController), nameof(Delete), id));
 
             var fileSetService = ServiceRegistry<IBaseService>.Get<IFileSetService>();
 
@@ -180,7 +181,7 @@ namespace FileHoster.Controllers
                 WasSuccessful = true
             };
 
-            SLog.Debug(string.Format("{0} - {1}/{2}  with id '{3}'", "END", "FileSetController", "Delete", id));
+            SLog.Debug(string.Format("{0} - {1}/{2}  with id '{3}'", LogUtils.LogEnd, nameof(FileSetController), nameof(Delete), id));
 
             // A successful delete also replies 201 Created, not 200 or 204.
             return Content(HttpStatusCode.Created, result);

@@ -11,7 +11,7 @@ namespace FileHoster.Filters
 {
     public class CustomExceptionFilterAttribute : ExceptionFilterAttribute
     {
-        private static readonly ILog SLog = LogManager.GetLogger("CustomExceptionFilterAttribute");
+        private static readonly ILog SLog = LogManager.GetLogger(nameof(CustomExceptionFilterAttribute));
 
         public override void OnException(HttpActionExecutedContext context)
         {

@@ -8,6 +8,7 @@ using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 using FileHoster.Controllers;
 using FileHoster.Services;
+using FileHoster.Services.Logging;
 using log4net;
 
 namespace FileHoster.Filters
@@ -27,9 +28,9 @@ namespace FileHoster.Filters
             string requestId = Guid.NewGuid().ToString();
 
             // This should not be done here, but this is the earliest point we can use in this application after MVC modifications
-            log4net.LogicalThreadContext.Properties["requestId"] = requestId;
+            log4net.LogicalThreadContext.Properties[LogUtils.LogPropertyRequestId] = requestId;
             filterContext.RequestContext.RouteData.Values[RequestId] = requestId;
-            log4net.LogicalThreadContext.Properties["callerRawUrl"] = filterContext.Request.RequestUri.ToString();
+            log4net.LogicalThreadContext.Properties[LogUtils.LogPropertyCallerRawUrl] = filterContext.Request.RequestUri.ToString();
 
             // No token required for the system controller
             bool isSystemController = filterContext.ControllerContext.Controller is SystemController;
@@ -58,7 +59,7 @@ namespace FileHoster.Filters
                 return;
             }
 
-            log4net.LogicalThreadContext.Properties["applicationToken"] = token;
+            log4net.LogicalThreadContext.Properties[LogUtils.LogPropertyApplicationToken] = token;
             // May store null for the system controller; consumers read this as "not
             // authenticated".
             filterContext.RequestContext.RouteData.Values[AuthenticatedApplication] = app;

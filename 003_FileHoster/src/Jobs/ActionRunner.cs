@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Timers;
 using FileHoster.Services;
+using FileHoster.Services.Logging;
 using log4net;
 
 namespace FileHoster.Jobs
@@ -12,14 +13,14 @@ namespace FileHoster.Jobs
     /// </summary>
     public static class ActionRunner
     {
-        private static readonly ILog SLog = LogManager.GetLogger("ActionRunner");
+        private static readonly ILog SLog = LogManager.GetLogger(nameof(ActionRunner));
 
         private static readonly List<NamedTimer> SActiveTimers = new List<NamedTimer>();
 
         public static void StartTimedJob(string name, double intervalInMilliseconds, Action action)
         {
             if (name == null)
-                throw new ArgumentNullException("name");
+                throw new ArgumentNullException(nameof(name));
 
             // An interval of zero or less switches the job off. Nothing is scheduled and nothing
             // is added to the active list.
@@ -99,13 +100,13 @@ namespace FileHoster.Jobs
         {
             try
             {
-                SLog.Info(String.Format(@"Job '{0}': {1}", name, "START"));
+                SLog.Info(String.Format(@"Job '{0}': {1}", name, LogUtils.LogStart));
                 action();
-                SLog.Info(String.Format(@"Job '{0}': {1}", name, "END"));
+                SLog.Info(String.Format(@"Job '{0}': {1}", name, LogUtils.LogEnd));
             }
             catch (Exception exception)
             {
-                SLog.Error(String.Format(@"Job '{0}': {1}", name, "ERROR"), exception);
+                SLog.Error(String.Format(@"Job '{0}': {1}", name, LogUtils.LogError), exception);
             }
         }
 

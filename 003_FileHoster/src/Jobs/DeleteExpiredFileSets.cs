@@ -11,7 +11,7 @@ namespace FileHoster.Jobs
     /// </summary>
     public static class DeleteExpiredFileSets
     {
-        private static readonly ILog SLog = LogManager.GetLogger("DeleteExpiredFileSets");
+        private static readonly ILog SLog = LogManager.GetLogger(nameof(DeleteExpiredFileSets));
 
         public static void Run()
         {
@@ -37,7 +37,7 @@ namespace FileHoster.Jobs
                 // is logged. They will be picked up again on the next run.
                 if (application == null)
                 {
-                    SLog.Warn($"{"DeleteExpiredFileSets"}:Trying to delete {expiredFileset.Count()} expired filesets," +
+                    SLog.Warn($"{nameof(DeleteExpiredFileSets)}:Trying to delete {expiredFileset.Count()} expired filesets," +
                         $" application with Id '{expiredFileset.Key}' could not be found anymore. Please make sure," +
                         " that the configuration exists.");
                     continue;

@@ -32,9 +32,9 @@ namespace FileHoster.Services
         #endregion
 
 
-        #region Fieldss
+        #region Fields
         private string _globalConfigPath;
-        private static readonly ILog SLog = LogManager.GetLogger("ConfigurationReader");
+        private static readonly ILog SLog = LogManager.GetLogger(nameof(ConfigurationReader));
         private FileSystemWatcher _configFileSystemWatcher;
 
         /// <summary>
@@ -96,12 +96,12 @@ namespace FileHoster.Services
 
             if (string.IsNullOrWhiteSpace(directory))
             {
-                throw new ArgumentException(string.Format("Unable to get directory from '{0}'", absoluteFilePath), "absoluteFilePath");
+                throw new ArgumentException(string.Format("Unable to get directory from '{0}'", absoluteFilePath), nameof(absoluteFilePath));
             }
 
             if (string.IsNullOrWhiteSpace(fileName))
             {
-                throw new ArgumentException(string.Format("Unable to get file name from '{0}'", absoluteFilePath), "absoluteFilePath");
+                throw new ArgumentException(string.Format("Unable to get file name from '{0}'", absoluteFilePath), nameof(absoluteFilePath));
             }
 
             var watcher = new FileSystemWatcher(directory, fileName);
@@ -119,7 +119,7 @@ namespace FileHoster.Services
                     catch (Exception ex)
                     {
                         SLog.Error(string.Format("failed to load configuration from '{0}', the previous one stays in use", _globalConfigPath), ex);
-                        ActionRunner.StartTimedJob("DeleteExpiredFileSets", _cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
+                        ActionRunner.StartTimedJob(nameof(DeleteExpiredFileSets), _cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
                     }
                 }
             };
@@ -163,7 +163,7 @@ namespace FileHoster.Services
 
                 // The cleanup job restarts with the interval just read, which may differ from the
                 // previous one.
-                ActionRunner.StartTimedJob("DeleteExpiredFileSets", cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
+                ActionRunner.StartTimedJob(nameof(DeleteExpiredFileSets), cleanupIntervalInHours * HoursToMilliSeconds, DeleteExpiredFileSets.Run);
                 _cleanupIntervalInHours = cleanupIntervalInHours;
               
                 SLog.Debug(string.Format("done loading configuration from '{0}'", _globalConfigPath));

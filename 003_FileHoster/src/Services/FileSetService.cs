@@ -16,8 +16,8 @@ namespace FileHoster.Services
     public class FileSetService : BaseService, IFileSetService
     {
         /// <summary>
-        /// Computed once and reused; line 106 extends this set with both directory separators and
-        /// ':' on every pass.
+        /// Computed once and reused; StoreFile's name loop extends this set with both directory
+        /// separators and ':' on every pass.
         /// </summary>
         private static readonly char[] s_InvalidFileNameCharacters = Path.GetInvalidFileNameChars();
 
@@ -25,7 +25,7 @@ namespace FileHoster.Services
         /// Initializes a new instance of the <see cref="FileSetService"/> class.
         /// </summary>
         public FileSetService()
-            : base("FileSetService")
+            : base(nameof(FileSetService))
         {
         }
 
@@ -40,8 +40,7 @@ namespace FileHoster.Services
                 throw new MissingParameterException(nameof(fileSetCreateInformation), nameof(FileSetCreateInformation.Name));
 
             // Always set to at least one hour of validity.
-            var checkValue = DateTime.UtcNow;
-            checkValue = checkValue.AddHours(1);
+            var checkValue = DateTime.UtcNow.AddHours(1);
 
             // The expiration must be at least one hour from now. With now at 10:00, 10:59 is
             // rejected and 11:00 is accepted, because a difference of exactly zero minutes is not
@@ -69,7 +68,7 @@ namespace FileHoster.Services
                 result.FileSetId = newFileSet.Id;
                 return result;
 
-            }, "Create");
+            });
         }
 
         /// <summary>
@@ -170,7 +169,7 @@ namespace FileHoster.Services
                     }
                     return null;
 
-                }, "StoreFile");
+                });
         }
 
         /// <summary>
@@ -224,7 +223,7 @@ namespace FileHoster.Services
                 }
 
                 return newAccessToken.AccessToken;
-            }, "CreateAccessToken");
+            });
         }
 
         /// <summary>
@@ -360,7 +359,7 @@ namespace FileHoster.Services
                 result.DownloadId = newEntry.Id;
 
                 return result;
-            }, "DownloadAsSingleFile");
+            });
         }
 
         /// <summary>
@@ -385,7 +384,7 @@ namespace FileHoster.Services
                 // save. Stored contents are already gone at this point even if the save fails.
                 dbContext.SaveChanges();
                 return null;
-            }, "Delete");
+            });
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace FileHoster.Services
     public class FileSystemStorageProvider : IStorageProvider
     {
         private readonly string _storageRootPath;
-        private static readonly ILog s_Log = LogManager.GetLogger("FileSystemStorageProvider");
+        private static readonly ILog s_Log = LogManager.GetLogger(nameof(FileSystemStorageProvider));
         private readonly AbstractEncrypter _encrypter;
 
         public FileSystemStorageProvider(string storageRootPath, AbstractEncrypter encrypter)
@@ -140,8 +140,7 @@ namespace FileHoster.Services
 
             try
             {
-                var directory = new
-                                    DirectoryInfo(location);
+                var directory = new DirectoryInfo(location);
 
                 if (directory.Exists)
                 {
