@@ -15,12 +15,12 @@ cd "$root"
 
 dotnet build FileHoster.slnx -nologo -v q
 rm -rf "$site" "$root/out/dbmanager" && mkdir -p "$site/bin" "$root/out/dbmanager" "$run"
-cp 003_FileHoster/Global.asax 003_FileHoster/Web.config "$site"/
-cp 003_FileHoster/bin/Debug/net48/*.dll "$site/bin"/
+cp FileHoster/Global.asax FileHoster/Web.config "$site"/
+cp FileHoster/bin/Debug/net48/*.dll "$site/bin"/
 stubs/SqlServerStandIn/use-stand-in.sh "$site/bin" "$site/Web.config"
 
 mkdir -p "$configs"
-cp -n 003_FileHoster/Configs/* "$configs"/
+cp -n FileHoster/Configs/* "$configs"/
 sed -i "s#<connectionString>Server=localhost;Database=FileHoster;Integrated Security=True</connectionString>#<connectionString>$connection</connectionString>#" "$configs/_global.xml"
 
 scripts/start-postgres.sh
