@@ -133,8 +133,7 @@ namespace quatevio.Common.Callback.Sender
 			return request;
 		}
 
-		private static string
-			GetBase64AuthorizationHeaderValue(BasicAuthenticationOptions options)
+		private static string GetBase64AuthorizationHeaderValue(BasicAuthenticationOptions options)
 		{
 			if (options == null)
 			{
@@ -198,8 +197,7 @@ namespace quatevio.Common.Callback.Sender
 
 				_log.Trace($"Sending callback using '{callbackAuthenticationOptionPlugin.Settings.Type}'.");
 
-				var sendTask = cachedSender.SendCallbackAsync(uri, token);
-				await _taskUtility.Value.RunWithCancellation(sendTask, token);
+				await _taskUtility.Value.RunWithCancellation(cachedSender.SendCallbackAsync(uri, token), token);
 				return;
 			}
 
@@ -215,8 +213,7 @@ namespace quatevio.Common.Callback.Sender
 
 			_log.Trace($"Sending callback using '{callbackAuthenticationOptionPlugin.Settings.Type}'.");
 
-			var sendTask1 = cachedSender.SendCallbackAsync(uri, token);
-			await _taskUtility.Value.RunWithCancellation(sendTask1, token);
+			await _taskUtility.Value.RunWithCancellation(cachedSender.SendCallbackAsync(uri, token), token);
 		}
 	}
 }
