@@ -29,9 +29,9 @@ namespace quatevio.Common.Xml
         public XElement GetNode(XElement root, string xPath, bool optional)
         {
             if (root == null)
-                throw new ArgumentNullException("root");
+                throw new ArgumentNullException(nameof(root));
             if (xPath == null)
-                throw new ArgumentNullException("xPath");
+                throw new ArgumentNullException(nameof(xPath));
 
             string realXPath = xPath;
             // A bare name such as "a/b" is made relative to root ("./a/b"); a path starting with
@@ -50,11 +50,11 @@ namespace quatevio.Common.Xml
         public XElement GetOrCreateNode(XElement root, string name)
         {
             if (name == null)
-                throw new ArgumentNullException("name");
+                throw new ArgumentNullException(nameof(name));
             // A name with "/" would be looked up as a path but created as one element name, which
             // XName rejects, so paths are refused up front.
             if (name.Contains("/"))
-                throw new ArgumentException("Must not be an XPATH", "name");
+                throw new ArgumentException("Must not be an XPATH", nameof(name));
 
             XElement element = GetNode(root, name, true);
             if (element == null)
@@ -68,9 +68,9 @@ namespace quatevio.Common.Xml
         public XAttribute GetAttribute(XElement root, string attributeName, bool optional)
         {
             if (root == null)
-                throw new ArgumentNullException("root");
+                throw new ArgumentNullException(nameof(root));
             if (attributeName == null)
-                throw new ArgumentNullException("attributeName");
+                throw new ArgumentNullException(nameof(attributeName));
 
 
             XAttribute attribute = root.Attribute(attributeName);
@@ -95,9 +95,9 @@ namespace quatevio.Common.Xml
         public IEnumerable<XElement> GetNodes(XElement root, string xPath)
         {
             if (root == null)
-                throw new ArgumentNullException("root");
+                throw new ArgumentNullException(nameof(root));
             if (xPath == null)
-                throw new ArgumentNullException("xPath");
+                throw new ArgumentNullException(nameof(xPath));
 
             // Unlike GetNode, "./" is always prefixed, so an absolute path such as "/a" becomes
             // ".//a" and matches descendants at any depth.
