@@ -40,37 +40,23 @@ namespace Quatevio.FileHoster.DbManager
                 {
                     if (parameter.StartsWith("-op="))
                     {
-                        operation = parameter.Substring(("-op=").Length).Trim();
+                        operation = parameter.Substring("-op=".Length).Trim();
                     }
-                    else
+                    else if (parameter.StartsWith("-outputFile="))
                     {
-                        if (parameter.StartsWith("-outputFile="))
-                        {
-                            outputFile = parameter.Substring(("-outputFile=").Length).Trim();
-                        }
-
-                        else
-                        {
-                            if (parameter.StartsWith("-cm="))
-                            {
-                                connectionMode = parameter.Substring(("-cm=").Length).Trim();
-                            }
-
-                            else
-                            {
-                                if (parameter.StartsWith("-cs="))
-                                {
-                                    connectionString = parameter.Substring(("-cs=").Length).Trim();
-                                }
-                                else
-                                {
-                                    if (parameter.StartsWith("-sqlServerCollation="))
-                                    {
-                                        collation = parameter.Substring(("-sqlServerCollation=").Length).Trim();
-                                    }
-                                }
-                            }
-                        }
+                        outputFile = parameter.Substring("-outputFile=".Length).Trim();
+                    }
+                    else if (parameter.StartsWith("-cm="))
+                    {
+                        connectionMode = parameter.Substring("-cm=".Length).Trim();
+                    }
+                    else if (parameter.StartsWith("-cs="))
+                    {
+                        connectionString = parameter.Substring("-cs=".Length).Trim();
+                    }
+                    else if (parameter.StartsWith("-sqlServerCollation="))
+                    {
+                        collation = parameter.Substring("-sqlServerCollation=".Length).Trim();
                     }
                 }
 
