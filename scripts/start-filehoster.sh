@@ -24,7 +24,7 @@ cp -n FileHoster/Configs/* "$configs"/
 sed -i "s#<connectionString>Server=localhost;Database=FileHoster;Integrated Security=True</connectionString>#<connectionString>$connection</connectionString>#" "$configs/_global.xml"
 
 scripts/start-postgres.sh
-cp 006_QuatevioFileHosterDbManager/bin/Debug/net48/* "$root/out/dbmanager"/
+cp Quatevio.FileHoster.DbManager/bin/Debug/net48/* "$root/out/dbmanager"/
 stubs/SqlServerStandIn/use-stand-in.sh "$root/out/dbmanager" "$root/out/dbmanager/Quatevio.FileHoster.DbManager.exe.config"
 mono "$root/out/dbmanager/Quatevio.FileHoster.DbManager.exe" -op=update -cm=MsSql "-cs=$connection"
 

@@ -19,7 +19,7 @@ namespace Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), "filehoster-dbmanager-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot, "006_QuatevioFileHosterDbManager", "bin", "Debug", "net48")))
+            foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot, "Quatevio.FileHoster.DbManager", "bin", "Debug", "net48")))
             {
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             }
