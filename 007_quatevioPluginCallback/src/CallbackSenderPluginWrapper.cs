@@ -1,4 +1,4 @@
- using quatevio.Plugin.Internal;
+using quatevio.Plugin.Internal;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,7 +21,7 @@ namespace quatevio.Plugin.Callback
         {
             // Awaiting the returned task lets failures and cancellation from the plugin reach the
             // caller.
-            await Invoke<Task>("SendCallbackAsync", new object[] { uri, token });
+            await Invoke<Task>(nameof(SendCallbackAsync), uri, token);
         }
     }
 }
