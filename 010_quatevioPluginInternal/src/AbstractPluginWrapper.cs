@@ -278,7 +278,7 @@ namespace quatevio.Plugin.Internal
 					// current working directory.
 					string path = GetPath(AssemblyName);
 					absoluteAssemblyPath = Path.GetFullPath(path);
-					assembly                                                                       = Assembly.LoadFrom(path);
+					assembly = Assembly.LoadFrom(path);
 				}
 				catch (Exception ex)
 				{

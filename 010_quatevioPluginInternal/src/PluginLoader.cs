@@ -122,7 +122,7 @@ namespace quatevio.Plugin.Internal
 			{
 				var type = argument.GetType();
 				argumentTypes.Add(type);
-                _log.DebugDelayed($"argument {"argument" } {type} {argument}");
+                _log.DebugDelayed($"argument {nameof(argument)} {type} {argument}");
 			}
 
 			//Instantiate plugin all the time, so that initialization of plugin happens also lazy
@@ -130,7 +130,7 @@ namespace quatevio.Plugin.Internal
 			var constructor = pluginWrapperType.GetConstructor(argumentTypes.ToArray());
 			if (constructor == null) throw new NullReferenceException("No suitable constructor found.");
 
-			return ((TPluginInterface)constructor.Invoke(arguments));
+			return (TPluginInterface)constructor.Invoke(arguments);
 		}
 	}
 }

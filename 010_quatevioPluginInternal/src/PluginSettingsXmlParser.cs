@@ -33,8 +33,7 @@ namespace quatevio.Plugin.Internal
 			// The "Settings" element is passed on by reference. The loader rewrites its child
 			// values in place during decryption.
 			var settings = _xmlUtilities.GetNode(root, "Settings", true);
-			var result = new PluginSettings { Assembly = pluginAssemblyName, Type = pluginType, Enabled = isEnabled, Settings = settings };
-			return result;
+			return new PluginSettings { Assembly = pluginAssemblyName, Type = pluginType, Enabled = isEnabled, Settings = settings };
 		}
 	}
 }
