@@ -1,4 +1,4 @@
-// The caller's part for the quatevio libraries (004, 005, 007-011): builds their classes as a host
+// The caller's part for the quatevio libraries and Quatevio.Sdk.Log4Net: builds their classes as a host
 // does and runs each of their jobs on the files and URLs given on the command line.
 using System;
 using System.Collections.Generic;
